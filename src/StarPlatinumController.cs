@@ -117,9 +117,11 @@ namespace StarPlatinumMod
                 // A stand whose owner is gone or no longer player-controlled is destroyed. A stand
                 // whose owner is only dead is dismissed but kept in the dictionary.
                 bool gone = s == null || s.Owner == null || !s.Owner.isPlayerControlled;
+                // The local player's own death is left to LoseStand, which also sends the Dismiss.
                 bool dying = s != null
                     && s.Owner != null
-                    && s.Owner.isPlayerDead;
+                    && s.Owner.isPlayerDead
+                    && !s.IsLocal;
 
                 if (!gone && !dying)
                 {
