@@ -40,7 +40,8 @@ namespace UnityEngine
 
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f) { Console.WriteLine("[sound] " + clip.name); }
         public void Pause() { paused = true; }
-        public void UnPause() { paused = false; }
+        /// <summary>Plays on from where it was, so a silent source starts.</summary>
+        public void UnPause() { playing = true; paused = false; }
     }
 
     public class Animator : Behaviour
