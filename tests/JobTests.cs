@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using BepInEx.Configuration;
 using HarmonyLib;
 using StarPlatinumMod;
 using UnityEngine;
@@ -37,16 +36,12 @@ public class JobTests
     [Fact]
     public void Settings_OldDefaultKeysAndTimeStopBecomeTheNewOnes()
     {
-        string path = Path.GetFullPath("old.cfg");
-        File.WriteAllText(path, "[Controls]\nTimeStopKey = H\nTauntKey = Y\n[TimeStop]\nDuration = 5\n");
-        try
+        Play.WithSettings("[Controls]\nTimeStopKey = H\nTauntKey = Y\n[TimeStop]\nDuration = 5\n", path =>
         {
-            StarPlatinumConfig.Bind(new ConfigFile(path, true));
             Assert.Equal(Key.C, StarPlatinumConfig.TimeStopKey.Value);
             Assert.Equal(Key.T, StarPlatinumConfig.TauntKey.Value);
             Assert.Equal(9f, StarPlatinumConfig.TimeStopDuration.Value);
-        }
-        finally { StarPlatinumConfig.Bind(new ConfigFile("BepInEx/config/local.starplatinum.cfg", true)); }
+        });
     }
 
     [Fact]

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using BepInEx.Configuration;
+using StarPlatinumMod;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -44,5 +46,19 @@ static class Play
     public static string Bought(bool client = false)
     {
         return Fresh(client) + Run("sell 1000", "type star platinum", "type confirm");
+    }
+
+    /// <summary>Binds the mod's settings to a file that starts as text, runs check with its path, then
+    /// binds them back to the session's file.</summary>
+    public static void WithSettings(string text, Action<string> check)
+    {
+        string path = Path.GetFullPath("other.cfg");
+        File.WriteAllText(path, text);
+        try
+        {
+            StarPlatinumConfig.Bind(new ConfigFile(path, true));
+            check(path);
+        }
+        finally { StarPlatinumConfig.Bind(new ConfigFile("BepInEx/config/local.starplatinum.cfg", true)); }
     }
 }

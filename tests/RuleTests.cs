@@ -12,11 +12,8 @@ public class RuleTests
     [Fact]
     public void Settings_MigrationsRunOnce_KeepAPlayersChoices_AndSaveTheirFlags()
     {
-        string path = Path.GetFullPath("custom.cfg");
-        File.WriteAllText(path, "[Controls]\nTauntKey = G\n[TimeStop]\nDuration = 7\n");
-        try
+        Play.WithSettings("[Controls]\nTauntKey = G\n[TimeStop]\nDuration = 7\n", path =>
         {
-            StarPlatinumConfig.Bind(new ConfigFile(path, true));
             Assert.Equal(Key.G, StarPlatinumConfig.TauntKey.Value);
             Assert.Equal(7f, StarPlatinumConfig.TimeStopDuration.Value);
             string saved = File.ReadAllText(path);
@@ -28,8 +25,7 @@ public class RuleTests
             StarPlatinumConfig.Bind(new ConfigFile(path, true));
             Assert.Equal(Key.H, StarPlatinumConfig.TimeStopKey.Value);
             Assert.Equal(5f, StarPlatinumConfig.TimeStopDuration.Value);
-        }
-        finally { StarPlatinumConfig.Bind(new ConfigFile("BepInEx/config/local.starplatinum.cfg", true)); }
+        });
     }
 
     [Fact]
