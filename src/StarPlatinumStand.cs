@@ -149,7 +149,7 @@ public class StarPlatinumStand : MonoBehaviour
         else
         {
             // Без растворения — плавный масштаб
-            float s = Mathf.Max(0.001f, 1f - dissolve) * StarPlatinumConfig.StandScale.Value * 2f;
+            float s = Mathf.Max(0.001f, 1f - dissolve) * StarPlatinumConfig.StandScale.Value * BaseScaleMultiplier;
             model.transform.localScale = Vector3.one * s;
         }
     }
