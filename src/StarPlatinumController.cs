@@ -135,8 +135,7 @@ namespace StarPlatinumMod
 
                 // Keys are collected and removed after the loop, because removing from a
                 // Dictionary while enumerating it throws.
-                bool destroy = s == null || s.Owner == null || !s.Owner.isPlayerControlled;
-                if (destroy)
+                if (gone)
                 {
                     if (s != null)
                     {
