@@ -105,7 +105,7 @@ namespace StarPlatinumMod
             // arg*10 is rounded, clamped to 0..65535 and written big-endian in two bytes. Example:
             // 5.0 -> 50 -> 0x00 0x32. Negative values become 0. player is cast to a byte, so it
             // wraps above 255.
-            ushort q = (ushort)Mathf.Clamp(Mathf.RoundToInt(arg * 10f), 0, 65535);
+            ushort q = (ushort)Mathf.Clamp(Mathf.RoundToInt(arg * 10f), 0, ushort.MaxValue);
             using (FastBufferWriter w = new FastBufferWriter(8, Unity.Collections.Allocator.Temp))
             {
                 w.WriteByteSafe((byte)kind);
